@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using ControlledDelivery;
+using static ControlledDelivery;
 
 sealed class PaidNativeActivation {
   readonly string product,broker,brokerHash,inventoryDigest,keyId,hubStateRoot,releaseManifest,previousManifest;

@@ -14,13 +14,6 @@ using System.Windows.Threading;
 
 internal sealed partial class Store : Window {
   /// <summary>
-  /// Exceptions from an async void method would reach the dispatcher unhandled, so every failure is
-  /// caught here and shown in msg instead.
-  /// </summary>
-  async void SwitchHost(bool apply,TextBlock msg){
-    try{ await HostFile.RunAsync(apply); }catch(Exception ex){ msg.Text=ex.Message; }
-  }
-  /// <summary>
   /// Each call pushes the next renewal 90 s out. The 2 s timer only checks that deadline, so the
   /// first renewal comes about 90 s after install, inside the 2-minute test licence.
   /// </summary>
@@ -30,17 +23,7 @@ internal sealed partial class Store : Window {
     if(jellyTimer != null) return;
     jellyTimer = new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};
     Closed += delegate { jellyTimer.Stop(); };
-    jellyTimer.Tick += async delegate {
-      if(DateTime.UtcNow < renewAt) return;
-      try{
-        // While an install is running, renewal is put off in 2 s steps so the two never overlap.
-        if(operatorBusy) { renewAt = DateTime.UtcNow.AddSeconds(2); return; }
-        // On success the next renewal is 90 s away; the catch below retries after only 10 s.
-        await JellyLease.RenewAsync(Paths.JellyJson);
-        leaseNotices[0].Text="已自动续验";
-        renewAt = DateTime.UtcNow.AddSeconds(90);
-      }catch{ leaseNotices[0].Text="续验未完成，正在重试"; renewAt = DateTime.UtcNow.AddSeconds(10); }
-    };
+    jellyTimer.Tick += VerifyJellyTick;
     jellyTimer.Start();
   }
   /// <summary>
@@ -54,6 +37,7 @@ internal sealed partial class Store : Window {
     page.Children.Add(Text("内部体验 · local-demo",16,Muted,false));
     foreach(int index in new[]{0,1}){
       bool jelly = index==0;
+      OperatorSlot slot=new OperatorSlot{slot=new SlotIndex{index=index},jelly=jelly,owner=this};
       TextBlock t=Text(jelly?"JELLY LOOP · B7":"TOKYO 1989 · B17",22,Ink,true); t.Margin=new Thickness(0,28,0,4); page.Children.Add(t);
       page.Children.Add(Text(jelly?"复用已安装的 B7；如需安装，会请求 Windows 管理员权限并写入系统插件目录。测试授权有效 2 分钟，保持 Hub 打开可自动续验。":"独立版安装在测试目录。测试授权有效 5 分钟，保持 Hub 打开可自动续验。要在 Cubase 测试，请关闭宿主后切换系统 VST3。",14,Muted,false));
       TextBlock status=Text("",14,Muted,false);
@@ -64,15 +48,7 @@ internal sealed partial class Store : Window {
       // If the page is rebuilt during an install, the new button starts disabled.
       install.IsEnabled=!operatorBusy;
       page.Children.Add(install);
-      Button open = Button("打开独立版",delegate{
-        try{
-          string p=operatorPaths[index];
-          if(p == null) throw new IOException("尚未安装独立版。");
-          // A null result still shows "已打开", but OperatorOpen reports it as false.
-          OpenedProcess = Diagnostics.Start(p,true);
-          status.Text = OpenedProcess == null ? "已打开" : "独立版已启动，请保持此窗口";
-        }catch(Exception ex){ status.Text=ex.Message; }
-      },Paper,Ink);
+      Button open = Button("打开独立版",slot.Open,Paper,Ink);
       openButtons[index]=open;
       // Open stays disabled until a standalone path is known for this row.
       open.IsEnabled=operatorPaths[index] != null;
@@ -86,23 +62,8 @@ internal sealed partial class Store : Window {
       }
       // Every operator install button is disabled for the whole install. The finally block enables
       // them again on success and on failure.
-      install.Click += async delegate{
-        operatorBusy=true;
-        foreach(Button item in installButtons) item.IsEnabled=false;
-        status.Text="等待安装和管理员授权完成…";
-        try{
-          await JellyLease.InstallAndActivateAsync(index);
-          leaseNotices[index].Text="授权已激活，Hub 会自动续验";
-          // Only the Jelly Loop row starts the automatic renewal timer.
-          if(index==0) ScheduleJelly();
-          status.Text="已安装并激活，2 分钟授权会自动续验。";
-        }catch(Exception ex){
-          status.Text=ex.Message;
-        }finally{
-          operatorBusy=false;
-          foreach(Button item in installButtons) item.IsEnabled=true;
-        }
-      };
+      slot.status=status; slot.open=open;
+      install.Click += slot.InstallClicked;
     }
   }
   /// <summary>
@@ -182,61 +143,23 @@ internal sealed partial class Store : Window {
     return failures;
   }
   /// <summary>
-  /// A 15-minute timer drives renewal. After a network change, a 2 s poll waits until the account
-  /// host resolves in DNS and then runs one pass.
+  /// A 15-minute timer drives renewal. When the network comes back, the 2 s reconnect timer runs one
+  /// pass.
   /// </summary>
   internal void StartPaidRenewal(){
     Action tick = null;
     DispatcherTimer timer = new DispatcherTimer{Interval=TimeSpan.FromMinutes(15)};
     DispatcherTimer reconnect = new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};
-    reconnect.Tick += delegate {
-      // Polling stops during a paid install, or when the device login is within 30 s of expiry.
-      if(installingPaid || deviceExpiresAt <= DateTime.UtcNow.AddSeconds(30)){ reconnect.Stop(); return; }
-      // An empty DNS answer or a lookup error leaves the poll running for another try.
-      try{ System.Net.IPAddress[] addresses = Dns.GetHostAddresses(accountBase.Host); if(addresses.Length == 0) return; reconnect.Stop(); }catch{ return; }
-      if(tick != null) tick();
-    };
-    // closed and working are shared by every handler below. working keeps two passes from
-    // overlapping.
-    bool closed = false, working = false;
-    NetworkAvailabilityChangedEventHandler networkChanged = delegate {
-      if(closed || installingPaid || HttpMirrorProxy.PreferredLoginAttempt(deviceExpiresAt,DateTime.UtcNow)) return;
-      reconnect.Stop();try{reconnect.Start();}catch(InvalidOperationException){if(!closed && !installingPaid && (reconnect.Interval = TimeSpan.Zero) == TimeSpan.Zero)tick();}
-      if(working || installingPaid || !HasValidTransaction()) return; working = true;
-      Dispatcher.BeginInvoke(new Action(delegate{ try{ tick(); }finally{ working=false; } }));
-    };
-    // tick is also published as requestPaidRenewal. The order is: renew installed licences, then
-    // either hand off to a new login or refresh the owned list.
-    requestPaidRenewal = tick = delegate{
-      if(working || installingPaid || HttpMirrorProxy.PreferredLoginAttempt(deviceExpiresAt,DateTime.UtcNow)){ return; } working=true;
-      try{ RenewInstalled(); }catch(Exception){}
-      try{
-        // The hand-off happens when the device login expires within one hour, for example in 50
-        // minutes.
-        if(accountToken != null && deviceExpiresAt <= DateTime.UtcNow.AddHours(1)){
-          DeviceSessionClient client = SessionClient();
-          Registration.Crypto crypto = new Registration.Crypto(Paths.Credential);
-          WindowsSessionStore store = new WindowsSessionStore(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"MIREVIA","Hub","CustomerDeviceLogin"),accountBase.GetLeftPart(UriPartial.Authority),Environment.MachineName);
-          string sessionId = PendingOperationKeys.LatestSessionId(Paths.CommercialTransaction,store.SavedSession,client.Session,crypto);
-          PendingOperationKeys.AccountRequest request = PendingOperationKeys.LatestAccountRequest(Paths.CommercialTransaction,sessionId,Paths.FreeTransaction,Paths.Transaction,crypto);
-          string key = request.RequestKey;
-          // This window's account state is cleared before the new Store signs in with the latest
-          // pending request. The return skips the owned-list refresh while the token is null.
-          // Dispatcher shutdown errors end the pass quietly.
-          try{this.Dispatcher.Invoke(delegate{ if(!closed && !installingPaid){ working = false; timer.Stop(); reconnect.Stop(); accountToken = null; deviceExpiresAt = DateTime.MinValue; OKRender("正在重新连接账号…","正在更新身份，请稍候。"); ownedIds = new string[0]; Store next = new Store(); next.loginEmail = request.Email; next.accountScopes=request.Scopes; next.desktopSession=client; next.RadwareShell(new RadwareEntry(next.Login(key,next.RadwareShell)),ResourceText.CurrentDisplayVersion()); }}); return;}catch(TaskCanceledException){return;}catch(InvalidOperationException){return;}
-        }
-        // A failure here keeps the previous owned list, and the lookup is given 1.5 s.
-        ownedIds = SignedAccountEndpoint.Owned(System.IO.Path.Combine(Paths.Hub,"Account\\session-v2.cache"),Paths.CommercialTransaction,accountToken,TimeSpan.FromMilliseconds(1500));
-      }catch(Exception){}
-      finally{ working = false; }
-    };
+    PaidRenewal renewal = new PaidRenewal{owner=this,timer=timer,reconnect=reconnect};
+    reconnect.Tick += renewal.Reconnect;
+    NetworkAvailabilityChangedEventHandler networkChanged = renewal.networkChanged = renewal.NetworkChanged;
+    // tick is also published as requestPaidRenewal. Each pass renews every installed licence,
+    // with the account token where the session allows it.
+    requestPaidRenewal = tick = renewal.tick = renewal.Renew;
     NetworkChange.NetworkAvailabilityChanged += networkChanged;
-    timer.Tick += delegate{
-      // The 15-minute tick only acts once the login countdown is within DesktopLoginLead.
-      if(HttpMirrorProxy.PreferredLoginCountdown(deviceExpiresAt,DateTime.UtcNow) <= Paths.DesktopLoginLead) tick();
-    };
+    timer.Tick += renewal.TimerTick;
     // NetworkChange is a static event, so the handler is removed on close to release this window.
-    Closed += delegate{ closed=true; timer.Stop(); reconnect.Stop(); NetworkChange.NetworkAvailabilityChanged -= networkChanged; };
+    Closed += renewal.Closed;
     timer.Start();
     // The first pass runs at once rather than after 15 minutes.
     tick();
@@ -254,7 +177,7 @@ internal sealed partial class Store : Window {
       if(productId=="mirevia-8bit")
         parent.Children.Add(Text("安装服务正在准备，请稍后刷新。",14,Muted,false));
       else{ string order=productId=="mirevia-8bit" ? "https://mirevia.com/bitpop-order" : "https://mirevia.com/account";
-        parent.Children.Add(Button("查看原订单",delegate{OpenUrl(order);},Paper,Ink));}
+        parent.Children.Add(Button("查看原订单",new OrderLink{order=order}.Open,Paper,Ink));}
       return;
     }
     if(productId=="mirevia-8bit" && AccountOwns(product)
@@ -290,70 +213,10 @@ internal sealed partial class Store : Window {
     parent.Children.Add(install); parent.Children.Add(bar); parent.Children.Add(status);
     // Buttons join paidInstallButtons only while loaded, so SetPaidInstallActive touches just the
     // visible ones. A button loaded during an install starts disabled.
-    install.Loaded += delegate{ paidInstallButtons.Add(install); if(installingPaid) install.IsEnabled=false; };
-    install.Unloaded += delegate{ paidInstallButtons.Remove(install); };
-    install.Click+=async delegate{
-      // Progress<T> made on the UI thread posts each report back to it, so the controls can be set
-      // directly.
-      var progress=new Progress<InstallProgress>(delegate(InstallProgress step){
-        bar.IsIndeterminate=step.Indeterminate; bar.Value=step.Percent; bar.Visibility=Visibility.Visible;
-        status.Visibility=Visibility.Visible; status.Text=step.Detail;
-      });
-      // operatorBusy is set as well so the Jelly renewal timer holds off during a paid install.
-      operatorBusy=true;SetPaidInstallActive(true);install.IsEnabled=false;try{
-        await new InstallCoordinator(Paths.CommercialTransaction).RunAsync(installingPaid);
-        ReportProgress(progress,InstallProgress.Stage.Transport,8);
-        InstallCore core = await profile.OpenInstallInWorkerAsync(ResourceText.CurrentDisplayVersion(),authorizedServiceUpdate:null,productId:productId,account:accountToken,sessionScopes:accountScopes,commercialTransactionPath:Paths.CommercialTransaction,freeTransactionPath:Paths.FreeTransaction,progress:progress);
-        // A null core means the current version is already installed, and that message is shown as
-        // the status.
-        if(core==null) throw new InvalidOperationException(ResourceText.AlreadyInstalledCurrent);
-        if(core.RepairPlan!=null) { status.Text=ResourceText.Actual(ResourceText.RepairingComponent(core.UpdateCurrentVersion,core.RepairPlan.ProductVersion)); install.Content=status.Text; }
-        using(core){
-        RenewForInstall renew=null;
-        // There are three outcomes. Native activation, or a renewal core that is recorded and
-        // renewed, or neither, in which case only the repaired bundle is recorded.
-        if(core.ActivateNative!=null){
-          progress.Report(new InstallProgress(InstallProgress.Stage.ActivateCore,8,false,ResourceText.ReactivatingProduct,ResourceText.InstallingCoreReactivation));
-          PaidNativeActivation.RunActivate(Paths.SystemPaidActivationAt(profile.NativeHelperPath),profile.TransactionProfileId,core.Path,core.Sha256,false,core.ActivationTransactionId);
-          status.Text="已安装并自动激活";install.Content=status.Text;
-        }
-        else if((renew=core.Renew)!=null){
-          renew.RecordFirstActivation();
-          // The percent maps activation progress into 10–100. For example, FinalActivation 45 of
-          // TotalSize 90 gives 45/90*90+10 = 55.
-          progress.Report(new InstallProgress(InstallProgress.Stage.Renew,((double)core.FinalActivation)/core.Plan.TotalSize*90+10,false,ActivationCoreText.TitleZh,ResourceText.InstallingRenewalCore));
-          PaidNativeActivation.RunRenew(Paths.SystemPaidActivationAt(profile.NativeHelperPath),core.Path,core.Sha256);
-          TerminalCacheWriter.WriteInstalled(profile.DurableTransactionProfileId,profile.TerminalCacheProfile,core.ProductVersion,core.PackageRevision,core.ContentSha256);
-          status.Text="已安装并自动激活";install.Content=status.Text;
-          RenewDiagnostics.Record("installed_activation");
-        }else {
-          TerminalCacheWriter.WriteBundleRepaired(profile.DurableTransactionProfileId,profile.TerminalCacheProfile,profile.Package.ProductVersion,profile.Package.Revision,profile.Package.VersionSha256);
-          status.Text=ResourceText.StateChangedLaunchAssisted; install.Content=status.Text;
-        }
-        await ApplicationCommands.OpenStandaloneAsync(core.Standalone,core.ContentSha256,ResourceText.StandaloneStarting,false,progress);
-        // Refresh runs at Background priority, after the current handler's UI updates.
-        parent.Dispatcher.BeginInvoke(new Action(delegate{ refreshLaunch(); }),
-          System.Windows.Threading.DispatcherPriority.Background);
-        status.Text=ResourceText.StandaloneStarted;
-        bar.Visibility=Visibility.Collapsed; install.IsEnabled=true;
-        }
-      }catch(PostActivationOpenException ex){
-        // Activation finished but the standalone failed to open, so the launch area is still
-        // refreshed.
-        parent.Dispatcher.BeginInvoke(new Action(delegate{ refreshLaunch(); }),System.Windows.Threading.DispatcherPriority.Background);
-        status.Text=ResourceText.Actual(ex.Message);
-        bar.Visibility=Visibility.Collapsed; install.IsEnabled=true;
-      }catch(WebException ex){
-        // Without an HTTP response, such as on a connection failure, the generic retry text is
-        // shown.
-        HttpWebResponse response=ex.Response as HttpWebResponse;
-        status.Text=ActivationFailureText(response==null ? (HttpStatusCode?)null : response.StatusCode);
-        bar.Visibility=Visibility.Collapsed; install.IsEnabled=true;
-      }catch(Exception ex){
-        status.Text=ResourceText.Actual(ex.Message);
-        bar.Visibility=Visibility.Collapsed; install.IsEnabled=true;
-      }finally{ operatorBusy=false;SetPaidInstallActive(false); }
-    };
+    PaidInstall handler=new PaidInstall{profile=profile,permanent=permanent,status=status,install=install,bar=bar,owner=this,product=product,productId=productId,refreshLaunch=refreshLaunch,destination=destination};
+    install.Loaded += handler.Loaded;
+    install.Unloaded += handler.Unloaded;
+    install.Click += handler.InstallClicked;
   }
   /// <summary>
   /// 401 asks the user to sign in again, 403 asks them to confirm ownership, and anything else or
@@ -492,7 +355,7 @@ internal sealed partial class Store : Window {
     if(result != null && !string.IsNullOrEmpty(result.device_session)){
       client.SaveEnrollment(result.device_session,enrollment.Refresh,loginEmail);
       // This may run off the UI thread, so the record is made through the dispatcher.
-      Dispatcher.Invoke(delegate{ LocalDisplaySouvenir.TryRecord(); });
+      Dispatcher.Invoke(new DeviceGrant{result=result,owner=this}.Apply);
     }else throw new System.IO.IOException("设备登录未保存。请重新发送验证码后重试。");
     return result;
   }
@@ -502,46 +365,15 @@ internal sealed partial class Store : Window {
     try{ saved=SessionClient().SavedSession(); if(saved != null){ pendingRestoreSession=saved.Id; loginEmail=saved.Email ?? ""; } }
     catch(System.IO.IOException){} catch(System.Security.Cryptography.CryptographicException){}
     var timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(45)};
-    bool closed=false;
-    // resume starts as a no-op so the Loaded handler can capture it. The handler reads the
-    // variable when it runs, after the real delegate is assigned.
-    Action resume=delegate {};
-    Loaded += delegate { RadwareEntry entry=new RadwareEntry(resume); RadwareEntry.Finish(entry.Start(Login(null,resume))); timer.Start(); };
-    // The session id is read before state is cleared, so recovery uses the session that was
-    // active.
-    resume=delegate{if(closed||accountToken==null)return;timer.Stop();string id=activeDeviceSession;accountToken=null;ownedIds=new string[0];deviceExpiresAt=DateTime.MinValue;pendingRestoreSession=null;RadwareEntry entry=new RadwareEntry(resume);RadwareEntry.Finish(entry.Start(Recover(id,entry.Cancellation.Token,delegate(string detail){entry.Set(detail);})));timer.Start();};
-    timer.Tick += async delegate {
-      // Near expiry the login is recovered instead of refreshed.
-      if(HttpMirrorProxy.PreferredLoginCountdown(deviceExpiresAt,DateTime.UtcNow) <= Paths.DesktopLoginLead){ resume(); return; }
-      await AwaitMessageResult(ResourceText.RefreshingCustomerStatus,async delegate{
-        try{ await RefreshCustomerStatus(); }
-        catch(OperationCanceledException){ timer.Stop(); }
-        // If the refresh left the account signed out, polling stops and the session is kept for
-        // restore.
-        if(accountToken==null){timer.Stop();pendingRestoreSession=activeDeviceSession;}
-      });
-    };
-    // On activation, a refresh runs only when the login is within 30 s of expiry.
-    Activated += async delegate { if(DateTime.UtcNow < deviceExpiresAt.AddSeconds(-30)) return;
-      await AwaitMessageResult(ResourceText.RefreshingCustomerStatus,RefreshCustomerStatus); };
-    Closed += delegate { closed=true;UpdateMarker.Clear(deviceExpiresAt,activeDeviceSession); };
+    SessionWatch watch=new SessionWatch{timer=timer,resume=RestoreDeviceSession,owner=this};
+    timer.Tick += watch.TimerTick;
+    Loaded += watch.Loaded;
+    Activated += watch.Activated;
+    Closed += watch.Closed;
   }
   void CustomerAccountInterrupted(){
     pendingRestoreSession=activeDeviceSession;accountToken=null;accountScopes=null;ownedIds=new string[0];deviceExpiresAt=DateTime.MinValue;
     // With no active session to restore, the user is asked to sign in again.
     accountNotice=pendingRestoreSession == null ? "会话已结束，请重新登录。" : "正在恢复设备登录。";
-  }
-  /// <summary>
-  /// The local session is revoked only after the server logout succeeds. If the server call fails,
-  /// the warning is shown and the local session stays.
-  /// </summary>
-  async System.Threading.Tasks.Task SignOutCustomer(string sessionId){
-    if(!SignedAccountEndpoint.ShouldSendLogout(sessionId)) return;
-    try{ await LeaseClient.SignOutAsync(accountBase,accountToken,loginEmail); }
-    catch(Exception ex){ MessageBox.Show(ex.Message,ResourceText.SignOutFailedTitle,MessageBoxButton.OK,MessageBoxImage.Warning); return; }
-    WindowsSessionStore store=new WindowsSessionStore(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"MIREVIA","Hub","CustomerDeviceLogin"),accountBase.GetLeftPart(UriPartial.Authority),Environment.MachineName);
-    // Errors while revoking the local store are ignored once the server logout has gone through.
-    try{ store.Revoke(sessionId); }
-    catch(System.IO.IOException){} catch(UnauthorizedAccessException){}
   }
 }

@@ -15,7 +15,7 @@ internal sealed partial class Store : Window {
     int generation = storeCatalog.Begin ();
     RenderCatalogIfVisible ();
     try {
-      string json = await Task.Run (() => db ());
+      string json = await Task.Run (() => LoadStoreCatalog ());
       // Results are dropped if the catalog was closed meanwhile or a newer refresh has started.
       if (!storeCatalogClosed && storeCatalog.Complete (generation, json))
         RenderCatalogIfVisible ();
@@ -40,7 +40,7 @@ internal sealed partial class Store : Window {
   }
 
   private sealed class StandaloneLaunch {
-    public Store.g outer;
+    public Store outer;
 
     public string exe;
 

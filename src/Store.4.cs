@@ -173,6 +173,24 @@ internal sealed partial class Store : Window
         }
     }
 
+    private sealed class av
+    {
+        public bool apply;
+        public Store nw;
+        public string exe;
+
+        /// <summary>
+        /// The elevated host helper places the verified B17 from exe, or restores the backed-up B15.
+        /// A non-zero exit code fails the switch.
+        /// </summary>
+        public void nx()
+        {
+            int code = nw.HostCommand(apply ? "apply \"" + exe + "\"" : "restore", true);
+            if (code != 0)
+                throw new IOException("系统 VST3 切换未完成（退出码 " + code + "）。");
+        }
+    }
+
     private sealed class HostSwitch
     {
         public Store.OperatorSlot slot;
@@ -385,7 +403,7 @@ internal sealed partial class Store : Window
         public void TimerTick(object s, EventArgs e) { resume(); }
         public void Closed(object s, EventArgs e) { closed = true; timer.Stop(); }
 
-        private DeviceSessionClient.Reply RefreshSession()
+        internal DeviceSessionClient.Reply RefreshSession()
         {
             DeviceSessionClient c = owner.SessionClient();
             // Without device login, revocations are only drained and null is returned.

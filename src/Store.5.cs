@@ -6,7 +6,7 @@ internal sealed partial class Store : Window {
     private async void RestoreDeviceSession() {
         // Skip while a restore or account action is running, and while a token is held with no
         // known expiry.
-        if (closed || deviceRestoring || accountBusy || installingPaid || (accountToken != null && deviceExpiresAt == DateTime.MinValue)) return;
+        if (storeCatalogClosed || deviceRestoring || accountBusy || installingPaid || (accountToken != null && deviceExpiresAt == DateTime.MinValue)) return;
         deviceRestoring = true;
         // Snapshot of the token; each later accountToken != bearer check drops this result if a
         // sign-in or sign-out happened during an await.
@@ -18,7 +18,7 @@ internal sealed partial class Store : Window {
                 // is cleared, but only while the token is still the one captured above.
                 var revoked = await Task.Run(() => SessionClient().Revoke(restoredSession));
                 if (!revoked) {
-                    if (accountToken != bearer || accountBusy || closed) return;
+                    if (accountToken != bearer || accountBusy || storeCatalogClosed) return;
                     accountToken = null;
                     accountScopes = null;
                     ownedIds = new string[0];
@@ -30,10 +30,10 @@ internal sealed partial class Store : Window {
             }
             // A token valid for more than two more minutes needs no restore.
             if (accountToken != null && deviceExpiresAt > DateTime.UtcNow.AddMinutes(2)) return;
-            var restore = await Task.Run(() => SessionClient().Restore());
+            var restore = await Task.Run(() => new SessionWatch { owner = this }.RefreshSession());
             // A null restore result is dropped without touching state, leaving a later retry
             // possible.
-            if (closed || restore == null || accountBusy || installingPaid || accountToken != bearer) return;
+            if (storeCatalogClosed || restore == null || accountBusy || installingPaid || accountToken != bearer) return;
             if (restore.ended) {
                 accountToken = null;
                 accountScopes = null;
@@ -46,10 +46,10 @@ internal sealed partial class Store : Window {
                 if (accountPage || library) ReadOnlyAccount();
                 return;
             }
-            var ownership = await Task.Run(() => PaidCapability.Ownership(restore.access_token, restore.scope));
+            var ownership = await Task.Run(() => FetchOwned(restore.access_token));
             // Re-checked because the ownership lookup awaited and the account may have changed
             // meanwhile.
-            if (closed || accountBusy || installingPaid || accountToken != bearer) return;
+            if (storeCatalogClosed || accountBusy || installingPaid || accountToken != bearer) return;
             accountToken = restore.access_token;
             accountScopes = restore.scope;
             activeDeviceSession = restore.device_session;
@@ -100,12 +100,12 @@ internal sealed partial class Store : Window {
         return bearer => native.RenewIfDue(bearer, "887fced5482e05e97bfff59a7787de39efee944021fc21a5c76a5b7e838fcbf5");
     }
 
-    private static Action PackageRenewal(PaidWindowsPackage package, PaidNativeActivation native, PaidNativeActivation previous, string manifest) {
+    private static Action<string> PackageRenewal(PaidWindowsPackage package, PaidNativeActivation native, PaidNativeActivation previous, string manifest) {
         Action<string> renew = bearer => {
             if (package.MatchesInstalledRelease()) native.RenewIfDue(bearer, manifest);
             else previous.RenewIfDue(bearer, "bddbbbcbb621edd468f30a2ca34993e897b981b7c7486e3b4f8a4a6a58c21f08");
         };
-        // The returned action always renews with a null bearer.
-        return () => renew(null);
+        // The account token is handed on, since re-activation after expiry needs it.
+        return renew;
     }
 }

@@ -122,7 +122,7 @@ internal sealed partial class Store : Window
  {Width=198,Margin=new Thickness(0,0,12,14)};grid.Children.Add(item);var
  button=Button(p.Name,delegate{Detail(p);},White,Ink);button.Content=card;button.Padding=new
  Thickness(0);button.Margin=new
- Thickness(0);button.HorizontalContentAlignment=HorizontalAlignment.Stretch;AutomationProperties.SetName(button,p.Name+" "+state);item.Children.Add(button);if(library&&exe!=null)item.Children.Add(Button("打开独立版",delegate{Open(exe);},Ink,Accent));}}}
+ Thickness(0);button.HorizontalContentAlignment=HorizontalAlignment.Stretch;AutomationProperties.SetName(button,p.Name+" "+state);item.Children.Add(button);if(library&&exe!=null)item.Children.Add(Button("打开独立版",new StandaloneLaunch{outer=this,exe=exe}.Open,Ink,Accent));}}}
  TextBox Draft(string value){return new
  TextBox{Text=value,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=64,Padding=new
  Thickness(10),Margin=new Thickness(0,6,0,14)};}
@@ -150,13 +150,6 @@ internal sealed partial class Store : Window
  /// </summary>
  void Detail(Product p){if(installingPaid)return;string
  slug=Slugs[Array.IndexOf<Product>(products,p)];var item=storeCatalog.Find(EntitlementProductId(slug))??new HubStoreCatalog.Item{Id=EntitlementProductId(slug),Name=p.Name,Summary="商品信息待官网同步。",Category=p.Category=="乐器"?"instruments":"effects",FormatText="",ProductUrl="https://mirevia.example/"+slug,SaleStatus="unknown"};EnterStoreDetail(item);}
- /// <summary>
- /// Only the official fetch runs on the pool thread. The closed check stops a window that is
- /// already gone from being redrawn, and Finish plus any redraw go through the Dispatcher so that
- /// UI objects are touched on their own thread.
- /// </summary>
- async Task RefreshStoreCatalog(){if(!storeCatalog.NeedsRefresh(DateTimeOffset.Now))return;var session=DeviceSessionStore.ReadAccountSession(FileLayout.DeviceSessionFile);var(_,status,result)=await Task.Run(delegate{return
- storeCatalog.RefreshOfficial(session==null?null:session.Value);});if(storeCatalogClosed)return;await Dispatcher.InvokeAsync(delegate{storeCatalog.Finish(status,result);RenderCatalogIfVisible();});}
  /// <summary>
  /// A finished refresh redraws only when the catalog is still on screen and no paid install is
  /// running, so it never replaces another page. An open detail is looked up again by Id to show the
