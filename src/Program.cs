@@ -32,7 +32,7 @@ internal sealed partial class Store : Window {
   /// </summary>
   void OperatorPage(){
     accountPage = false;
-    support = false; library = false;
+    support = false; library = false; operatorPage = true;
     Reset(); page.Children.Add(Text("隔离测试账号",30,Ink,true));
     page.Children.Add(Text("内部体验 · local-demo",16,Muted,false));
     foreach(int index in new[]{0,1}){

@@ -14,10 +14,10 @@ internal sealed partial class Store : Window {
         try {
             var restoredSession = activeDeviceSession;
             if (bearer != null && restoredSession != null) {
-                // The previous device session is revoked first; if that fails, local account state
+                // The device must still hold the active session; if it does not, local account state
                 // is cleared, but only while the token is still the one captured above.
-                var revoked = await Task.Run(() => SessionClient().Revoke(restoredSession));
-                if (!revoked) {
+                var held = await Task.Run(() => SessionClient().HasSession(restoredSession));
+                if (!held) {
                     if (accountToken != bearer || accountBusy || storeCatalogClosed) return;
                     accountToken = null;
                     accountScopes = null;

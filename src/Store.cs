@@ -32,7 +32,7 @@ internal sealed partial class Store : Window
  /// <summary>
  /// Index i here belongs to products[i] in the constructor; Detail depends on this.
  /// </summary>
- string signedEmail=null;bool demo=false,accountPage=false;static readonly string[]
+ string signedEmail=null;bool demo=false,accountPage=false,operatorPage;static readonly string[]
  Slugs={"tokyo","jelly","jazz","tabla","sax","china","bitpop","wonder"};
  /// <summary>
  /// Entries follow the same order as Slugs.
@@ -94,11 +94,12 @@ internal sealed partial class Store : Window
  Thickness(0,1,0,1);return button;}
  /// <summary>
  /// The navigation is rebuilt on every Reset so that selection follows the current flags. The store
- /// and library items are shown as selected only when neither the support page nor the account page
- /// is active.
+ /// and library items are shown as selected only when neither the support page, the account page nor
+ /// the isolated test page is active. OperatorPage sets operatorPage before its Reset, and drawing
+ /// the navigation clears it.
  /// </summary>
  void Navigation(){nav.Children.Clear();var brand=Text("MIREVIA",24,White,true);nav.Children.Add(brand);var sub=Text("H U B",12,Accent);nav.Children.Add(sub);sub.Margin=new
- Thickness(0,1,0,34);foreach(bool mine in new[]{false,true}){var b=NavItem(mine?"我的产品":"商店",delegate{library=mine;support=accountPage=false;ShowCatalog();},!accountPage&&!support&&mine==library);nav.Children.Add(b);} var s=NavItem("售后支持",ShowSupport,support);nav.Children.Add(s);var account=NavItem(accountToken==null?"登录":"账号设置",delegate{library=false;Account(0);},accountPage);nav.Children.Add(account);}
+ Thickness(0,1,0,34);foreach(bool mine in new[]{false,true}){var b=NavItem(mine?"我的产品":"商店",delegate{library=mine;support=accountPage=false;ShowCatalog();},!accountPage&&!support&&!operatorPage&&mine==library);nav.Children.Add(b);} var s=NavItem("售后支持",ShowSupport,support);nav.Children.Add(s);var account=NavItem(accountToken==null?"登录":"账号设置",delegate{library=false;Account(0);},accountPage);nav.Children.Add(account);nav.Children.Add(NavItem("隔离测试账号",OperatorPage,operatorPage));operatorPage=false;}
  /// <summary>
  /// Clearing storeCatalogVisible means a refresh that finishes later leaves this page alone unless
  /// the caller sets the flag again. scroll.Content is put back because another view may have
