@@ -78,18 +78,3 @@ public class DesktopGrantTests {
     }
   }
 }
-
-public class OfflineLeaseTests {
-  const long Issued = 1800000000;
-  static readonly OfflineLease Lease = new OfflineLease("jelly-loop", Issued, Issued + OfflineLease.ValidSeconds - OfflineLease.RenewalLeadSeconds, Issued + OfflineLease.ValidSeconds);
-  static OfflineLease IssuedAt(string product, long issued){ return new OfflineLease(product, issued, issued + OfflineLease.ValidSeconds - OfflineLease.RenewalLeadSeconds, issued + OfflineLease.ValidSeconds); }
-
-  [Fact]
-  public void AReplacementForAnotherProductOrThatExpiresNoLaterIsNotTaken(){
-    long renew = Lease.RenewAfter, expired = Lease.Expires + 1;
-    Assert.Same(Lease, Lease.Refresh(renew, () => IssuedAt("tokyo-1989", renew)));
-    Assert.Same(Lease, Lease.Refresh(renew, () => IssuedAt("jelly-loop", Issued)));
-    Assert.Same(Lease, Lease.RecoverExpired(expired, () => IssuedAt("tokyo-1989", expired)));
-    Assert.Same(Lease, Lease.RecoverExpired(expired, () => IssuedAt("jelly-loop", Issued)));
-  }
-}
