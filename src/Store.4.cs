@@ -68,10 +68,12 @@ internal sealed partial class Store : Window
                 bool did = await Task.Run(() => DesktopGrant.CheckLocalExchange(false, false, true, null, true, null));
                 // A successful check waits 90 seconds before the next one. A failed or thrown
                 // check retries after 5 seconds.
+                leaseNotices[0].Text = did ? "已自动续验" : "续验未完成，正在重试";
                 renewAt = DateTime.UtcNow.AddSeconds(did ? 90 : 5);
             }
             catch
             {
+                leaseNotices[0].Text = "续验未完成，正在重试";
                 renewAt = DateTime.UtcNow.AddSeconds(5);
             }
         }
@@ -297,7 +299,7 @@ internal sealed partial class Store : Window
             // The credentials are copied before any await, so a sign-out during the install does
             // not change what this install uses.
             string bearer = owner.accountToken; string scopes = owner.accountScopes; string deviceId = owner.activeDeviceSession;
-            owner.SetPaidInstallActive(true);
+            owner.operatorBusy = true; owner.SetPaidInstallActive(true);
             bar.Visibility = Visibility.Visible; bar.IsIndeterminate = true; bar.Value = 0;
             status.Visibility = Visibility.Visible;
             status.Text = "正在领取安装包…";
@@ -366,7 +368,7 @@ internal sealed partial class Store : Window
             finally
             {
                 bar.Visibility = Visibility.Collapsed; bar.IsIndeterminate = false; bar.Value = 0;
-                owner.SetPaidInstallActive(false);
+                owner.operatorBusy = false; owner.SetPaidInstallActive(false);
             }
         }
     }
