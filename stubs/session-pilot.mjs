@@ -3,7 +3,7 @@
 // It listens on 127.0.0.1, prints its base URL as its only stdout line, reads the authorize URL from stdin,
 // plays the browser by calling the redirect URI with a code, and issues a Bearer token for that code
 // (PKCE S256). Every other route wants the token. It serves no installer it does not have, and it checks
-// no pinned hash: the Hub verifies the installed files itself. Node's own modules only.
+// no pinned hash: the Hub checks the Jelly files and the Tokyo standalone against its own. Node's own modules only.
 import http from 'node:http';
 import crypto from 'node:crypto';
 import fs from 'node:fs';
