@@ -67,13 +67,13 @@ internal sealed partial class Store : Window {
     }
   }
   /// <summary>
-  /// Any product other than "jelly" maps to row 1. RaiseEvent runs the click handler synchronously,
-  /// so OpenedProcess reflects this click when it is read.
+  /// Any product other than "jelly" maps to row 1. OpenedProcess is cleared first and RaiseEvent
+  /// runs the click handler synchronously, so a failed open is not reported as an earlier success.
   /// </summary>
   internal bool OperatorOpen(string product){
     Button b=openButtons[product=="jelly" ? 0 : 1];
     if(!b.IsEnabled) return false;
-    b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+    OpenedProcess=null; b.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
     return OpenedProcess != null;
   }
   /// <summary>
