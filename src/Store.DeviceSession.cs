@@ -92,11 +92,11 @@ internal sealed partial class Store : Window {
         } finally { accountBusy = false; if (accountPage) ReadOnlyAccount(); }
     }
 
-    private static Action<string> CommunityRenewal(PaidNativeActivation native) {
+    private static Action<string> JazzRenewal(PaidNativeActivation native) {
         return bearer => native.RenewIfDue(bearer, "8dc30a162eb24a3fabd33c0f96ed9c85a01fcff45fd0967c83802a05a98f327d");
     }
 
-    private static Action<string> AddonRenewal(PaidNativeActivation native) {
+    private static Action<string> TablaRenewal(PaidNativeActivation native) {
         return bearer => native.RenewIfDue(bearer, "887fced5482e05e97bfff59a7787de39efee944021fc21a5c76a5b7e838fcbf5");
     }
 

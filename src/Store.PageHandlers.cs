@@ -40,7 +40,7 @@ internal sealed partial class Store : Window {
   }
 
   private sealed class StandaloneLaunch {
-    public Store outer;
+    public Store owner;
 
     public string exe;
 
@@ -150,8 +150,8 @@ internal sealed partial class Store : Window {
           await Task.Run (() => OpenStandalone ());
         else
           Store.OpenTarget (installed, false);
-      } catch (Exception c) {
-        MessageBox.Show (c.Message, "无法打开独立版");
+      } catch (Exception ex) {
+        MessageBox.Show (ex.Message, "无法打开独立版");
       }
     }
 
@@ -215,8 +215,8 @@ internal sealed partial class Store : Window {
         owner.otp.Send (owner.accountDraft, DateTime.UtcNow);
         error.Visibility = Visibility.Collapsed;
         hint.Text = "新码已生成。点击「查看测试验证码」即可读取。";
-      } catch (ArgumentException c) {
-        showError (c);
+      } catch (ArgumentException ex) {
+        showError (ex);
       }
     }
 
@@ -224,10 +224,10 @@ internal sealed partial class Store : Window {
     {
       try {
         if (!verifying) {
-          string c = box.Text.Trim ();
+          string email = box.Text.Trim ();
           // If Send throws, nothing below runs, and the form stays on the address step.
-          owner.otp.Send (c, DateTime.UtcNow);
-          owner.accountDraft = c;
+          owner.otp.Send (email, DateTime.UtcNow);
+          owner.accountDraft = email;
           verifying = true;
           title.Text = "输入测试验证码";
           hint.Text = "点击下方「查看测试验证码」，将模拟收件箱中的 6 位数字填入此处。有效期为 10 分钟。";
@@ -247,8 +247,8 @@ internal sealed partial class Store : Window {
           owner.library = true;
           owner.LeaveAccount ();
         }
-      } catch (ArgumentException p) {
-        showError (p);
+      } catch (ArgumentException ex) {
+        showError (ex);
       }
     }
   }
@@ -326,8 +326,8 @@ internal sealed partial class Store : Window {
               owner.requestPaidRenewal ();
             owner.accountNotice = owner.ownedIds.Length == 0 ? "该账号目前没有已购产品。" : "已读取已购产品。";
           }
-        } catch (WebException c) {
-          using (HttpWebResponse response = c.Response as HttpWebResponse) {
+        } catch (WebException ex) {
+          using (HttpWebResponse response = ex.Response as HttpWebResponse) {
             // A failure with no HTTP response maps to status 0, which ends up as the generic
             // connection message.
             int status = response == null ? 0 : (int) response.StatusCode;
@@ -344,8 +344,8 @@ internal sealed partial class Store : Window {
               notice = "连接登录服务失败，请稍后再试。";
             owner.accountNotice = notice;
           }
-        } catch (Exception s) {
-          owner.accountNotice = s.Message;
+        } catch (Exception ex) {
+          owner.accountNotice = ex.Message;
         }
       } finally {
         owner.accountBusy = false;

@@ -43,7 +43,7 @@ sealed partial class Store:Window{
             "d2e7acc031d2a2a58e30eacd260be855f4de5613bdf8ae20746e9f698d2db1bc",null,null,null);
         // The key must equal the package slug. Jazz and Tabla select the "current" release, while
         // Bitpop selects a release-specific name.
-        profiles.Add("jazz-loop",new PaidProfile(package,native.Activate,native.RenewIfDue,null,CommunityRenewal(native),"current"));
+        profiles.Add("jazz-loop",new PaidProfile(package,native.Activate,native.RenewIfDue,null,JazzRenewal(native),"current"));
     }
     static void RegisterReleaseTabla(Dictionary<string,PaidProfile> profiles){
         var app=new Dictionary<string,string>{
@@ -81,7 +81,7 @@ sealed partial class Store:Window{
         var native=new PaidNativeActivation("tabla-loop",Path.Combine(programFiles,"MIREVIA\\Tabla Loop\\TablaLoopHubNative.exe"),"6f41b6b79894b47071951e490b8d4b183dfc1ec8b7b38b610bec63669526abb5",5,"tabla-loop-v1-847c71eacac30ae7",
             new Dictionary<string,string>{{"standalone","06b416a038448f6fdeb8c326f55b97e94ab942d6cdf8b01aa690d15119021b73"},{"vst3","cbc9c6c720ca038a78015263a04980b17c1de3cc3fb051b76a435302bafcf753"}},
             "b6a34a134ce1bee998749acd906444dd6b0739480cfcceec4594921ac7436a3e",null,null,null);
-        profiles.Add("tabla-loop",new PaidProfile(package,native.Activate,native.RenewIfDue,null,AddonRenewal(native),"current"));
+        profiles.Add("tabla-loop",new PaidProfile(package,native.Activate,native.RenewIfDue,null,TablaRenewal(native),"current"));
     }
     static void RegisterBitpopRelease(Dictionary<string,PaidProfile> profiles,string version,int build,string manifest,string brokerHash,string inventoryDigest,Dictionary<string,string> app,Dictionary<string,string> plugins,Dictionary<string,string> inventory,string legacyHelperHash=null){
         // For example, version "1.0.0" and build 13 give "1.0.0-b13". Invariant culture keeps the
@@ -178,8 +178,8 @@ sealed partial class Store:Window{
             "MIREVIA\\WONDERBOX\\WONDERBOX_NoASIO.exe"};
         accountBase=new Uri("https://mirevia.com/hub/account/");
         // These use the same 64-bit-first lookup as the Tabla helper path.
-        Pf=Environment.GetEnvironmentVariable("ProgramW6432")??Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        Common=Environment.GetEnvironmentVariable("CommonProgramW6432")??Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
+        ProgramDir=Environment.GetEnvironmentVariable("ProgramW6432")??Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        CommonDir=Environment.GetEnvironmentVariable("CommonProgramW6432")??Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles);
     }
     sealed class Product{
         internal readonly string Id;

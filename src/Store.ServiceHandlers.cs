@@ -13,25 +13,25 @@ internal sealed partial class Store : Window
 {
     private async void SwitchHost(bool apply, TextBlock msg)
     {
-        Store.av od = new Store.av();
-        od.apply = apply;
-        od.nw = this;
+        HostSwitchCommand command = new HostSwitchCommand();
+        command.apply = apply;
+        command.owner = this;
         if (operatorBusy || tokyoRenewing)
             return;
         // Slot 1 holds the B17 path, and null means it is not activated. Only apply needs it.
-        od.exe = operatorPaths[1];
-        if (od.apply && od.exe == null)
+        command.exe = operatorPaths[1];
+        if (command.apply && command.exe == null)
         {
             msg.Text = "请先安装并激活 B17。";
             return;
         }
-        string ex;
-        if (od.apply)
-            ex = "请先关闭 Cubase 等宿主。继续会备份系统 TOKYO B15，并把系统 VST3 临时切换为 B17。测试结束后可在这里恢复 B15。";
+        string prompt;
+        if (command.apply)
+            prompt = "请先关闭 Cubase 等宿主。继续会备份系统 TOKYO B15，并把系统 VST3 临时切换为 B17。测试结束后可在这里恢复 B15。";
         else
-            ex = "请先关闭 Cubase 等宿主。继续会使用已核验的备份恢复系统 TOKYO B15。";
+            prompt = "请先关闭 Cubase 等宿主。继续会使用已核验的备份恢复系统 TOKYO B15。";
         // Cancel is the default button, so pressing Enter does not switch the system plugin.
-        if (MessageBox.Show(this, ex, "TOKYO · 系统 VST3", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk, MessageBoxResult.Cancel) != MessageBoxResult.OK)
+        if (MessageBox.Show(this, prompt, "TOKYO · 系统 VST3", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk, MessageBoxResult.Cancel) != MessageBoxResult.OK)
             return;
         // Set only after confirmation, so cancelling leaves the UI enabled. The finally clears
         // them even on failure.
@@ -40,8 +40,8 @@ internal sealed partial class Store : Window
         {
             try
             {
-                await Task.Run(new Action(od.nx));
-                msg.Text = od.apply ? "已核验系统 B17 和授权，可重新启动 Cubase。" : "已恢复并核验系统 B15。";
+                await Task.Run(command.Run);
+                msg.Text = command.apply ? "已核验系统 B17 和授权，可重新启动 Cubase。" : "已恢复并核验系统 B15。";
             }
             catch (Exception e)
             {
@@ -98,18 +98,18 @@ internal sealed partial class Store : Window
 
         public void Open()
         {
-            string c = owner.operatorPaths[slot.index];
+            string path = owner.operatorPaths[slot.index];
             try
             {
                 // The file is re-hashed on every open, so a changed file is never started.
-                if (!Matches(c, jelly ? JellyHash : TokyoHash))
+                if (!Matches(path, jelly ? JellyHash : TokyoHash))
                     throw new IOException("安装文件已变化，请重新安装并激活。");
-                owner.OpenedProcess = Process.Start(new ProcessStartInfo(c)
+                owner.OpenedProcess = Process.Start(new ProcessStartInfo(path)
                 {
                     UseShellExecute = false,
-                    WorkingDirectory = Path.GetDirectoryName(c),
+                    WorkingDirectory = Path.GetDirectoryName(path),
                 });
-                owner.OpenedPath = c;
+                owner.OpenedPath = path;
             }
             catch (Exception e)
             {
@@ -127,8 +127,8 @@ internal sealed partial class Store : Window
             Button[] installButtons = owner.installButtons;
             for (int i = 0; i < installButtons.Length; i++)
             {
-                Button d = installButtons[i];
-                d.IsEnabled = false;
+                Button button = installButtons[i];
+                button.IsEnabled = false;
             }
             open.IsEnabled = false;
             status.Text = "正在核对安装包、安装并验证授权…";
@@ -138,7 +138,7 @@ internal sealed partial class Store : Window
                 try
                 {
                     string result = null;
-                    ok = await Task.Run(() => DesktopGrant.CheckLocalExchange(!jelly, !jelly, jelly, new Action<string>(path => result = path), false, null));
+                    ok = await Task.Run(() => DesktopGrant.CheckLocalExchange(!jelly, !jelly, jelly, path => result = path, false, null));
                     ok = ok && Matches(result, jelly ? JellyHash : TokyoHash);
                     if (!ok) throw new IOException("授权读回未完成，请重试。");
                     // The path is stored only after read-back success and a matching hash.
@@ -175,19 +175,19 @@ internal sealed partial class Store : Window
         }
     }
 
-    private sealed class av
+    private sealed class HostSwitchCommand
     {
         public bool apply;
-        public Store nw;
+        public Store owner;
         public string exe;
 
         /// <summary>
         /// The elevated host helper places the verified B17 from exe, or restores the backed-up B15.
         /// A non-zero exit code fails the switch.
         /// </summary>
-        public void nx()
+        public void Run()
         {
-            int code = nw.HostCommand(apply ? "apply \"" + exe + "\"" : "restore", true);
+            int code = owner.HostCommand(apply ? "apply \"" + exe + "\"" : "restore", true);
             if (code != 0)
                 throw new IOException("系统 VST3 切换未完成（退出码 " + code + "）。");
         }
@@ -315,26 +315,26 @@ internal sealed partial class Store : Window
                         // message.
                         if (deviceId != null && !owner.SessionClient().HasSession(deviceId)) throw new InvalidOperationException("Device session ended.");
                         ControlledDelivery.Install(bearer, scopes, productId, staging, profile.Verify,
-                            new Action<string, ControlledDelivery.Release>((file, release) =>
+                            (file, release) =>
                             {
                                 // These callbacks run on the worker thread. Invoke blocks it until
                                 // the UI has updated.
                                 owner.Dispatcher.Invoke(new Action(() => { bar.IsIndeterminate = true; status.Text = "正在安装…"; }));
                                 profile.Install(file, release);
-                            }),
-                            new Action<ControlledDelivery.Release>(release =>
+                            },
+                            release =>
                             {
                                 // Set before activation starts, so later failures are reported
                                 // with activation wording.
                                 owner.Dispatcher.Invoke(new Action(() => { activating = true; status.Text = "正在激活并核对已安装产品…"; }));
                                 if (permanent) profile.ActivateOriginalPermanent(bearer, release); else profile.ActivateAndReadBack(bearer, release);
-                            }),
-                            new Action<int>(percent =>
+                            },
+                            percent =>
                             {
                                 // At 100% the bar turns indeterminate while the package is
                                 // verified.
                                 owner.Dispatcher.Invoke(new Action(() => { bar.IsIndeterminate = percent == 100; bar.Value = percent; status.Text = percent == 100 ? "正在校验安装包…" : "正在下载 " + percent + "%"; }));
-                            }),
+                            },
                             profile.ReleaseSelector);
                     });
                     bar.Visibility = Visibility.Collapsed;
@@ -346,9 +346,9 @@ internal sealed partial class Store : Window
                 {
                     status.Text = ex.Message;
                 }
-                catch (LegacyBitpopActivation.Refused em)
+                catch (LegacyBitpopActivation.Refused ex)
                 {
-                    status.Text = em.Message;
+                    status.Text = ex.Message;
                 }
                 catch (WebException ex)
                 {

@@ -40,7 +40,7 @@ internal sealed partial class Store : Window
  static readonly string[]
  Programs={"TOKYO 1989","JELLY LOOP","JAZZ LOOP","TABLA LOOP","SAX STUDIO","CHINA STUDIO","8BITPOP","WONDERBOX"};
  string accountDraft="";readonly PreviewOtp otp=new PreviewOtp();static readonly Uri accountBase;string accountToken,accountScopes,accountNotice="";string[] ownedIds=new string[0];bool accountBusy;string loginEmail="",challengeId;DateTime resendAfter;CookieContainer loginCookies;
- static readonly string Pf,Common;bool operatorBusy;readonly string[] operatorPaths=new string[2];readonly Button[] installButtons=new Button[2],openButtons=new Button[2];
+ static readonly string ProgramDir,CommonDir;bool operatorBusy;readonly string[] operatorPaths=new string[2];readonly Button[] installButtons=new Button[2],openButtons=new Button[2];
  internal Process OpenedProcess;internal string OpenedPath;internal Action<bool> TokyoRenewed;
  readonly TextBlock[] leaseNotices=new TextBlock[2];bool tokyoRenewing;DateTime tokyoDue=DateTime.MaxValue;DispatcherTimer tokyoTimer;bool verifyingJelly;DispatcherTimer jellyTimer;DateTime renewAt;internal Action<bool> OperatorFinished;
  readonly Dictionary<string,PaidProfile> paidProfiles=new Dictionary<string,PaidProfile>(StringComparer.Ordinal);bool installingPaid;readonly HashSet<Button> paidInstallButtons=new HashSet<Button>();Action requestPaidRenewal;DeviceSessionClient desktopSession;DateTime deviceExpiresAt=DateTime.MinValue;bool deviceRestoring;string activeDeviceSession,pendingRestoreSession;
@@ -123,7 +123,7 @@ internal sealed partial class Store : Window
  {Width=198,Margin=new Thickness(0,0,12,14)};grid.Children.Add(item);var
  button=Button(p.Name,delegate{Detail(p);},White,Ink);button.Content=card;button.Padding=new
  Thickness(0);button.Margin=new
- Thickness(0);button.HorizontalContentAlignment=HorizontalAlignment.Stretch;AutomationProperties.SetName(button,p.Name+" "+state);item.Children.Add(button);if(library&&exe!=null)item.Children.Add(Button("打开独立版",new StandaloneLaunch{outer=this,exe=exe}.Open,Ink,Accent));}}}
+ Thickness(0);button.HorizontalContentAlignment=HorizontalAlignment.Stretch;AutomationProperties.SetName(button,p.Name+" "+state);item.Children.Add(button);if(library&&exe!=null)item.Children.Add(Button("打开独立版",new StandaloneLaunch{owner=this,exe=exe}.Open,Ink,Accent));}}}
  TextBox Draft(string value){return new
  TextBox{Text=value,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=64,Padding=new
  Thickness(10),Margin=new Thickness(0,6,0,14)};}
@@ -143,7 +143,7 @@ internal sealed partial class Store : Window
  details=Draft(supportDetails);page.Children.Add(details);details.TextChanged+=delegate{supportDetails=details.Text;};page.Children.Add(Text("本地预览 · 工单服务待接入，内容仅保留在本次会话。",13,Muted));var
  actions=new StackPanel{Orientation=Orientation.Horizontal,Margin=new
  Thickness(0,12,0,0)};actions.Children.Add(Button("返回",ShowSupport,Paper,Ink));var
- applied=Button("提交工单",delegate{},Accent,Ink);applied.IsEnabled=false;actions.Children.Add(applied);page.Children.Add(actions);}
+ submit=Button("提交工单",delegate{},Accent,Ink);submit.IsEnabled=false;actions.Children.Add(submit);page.Children.Add(actions);}
  /// <summary>
  /// The slug is taken by position, so Slugs must keep the same order and length as the products
  /// array built in the constructor. A product that is not in that array gives index -1 and throws.
