@@ -203,7 +203,7 @@ sealed class PaidNativeActivation {
         try{if(response!=null&&response.StatusCode==HttpStatusCode.Forbidden){
           state.Remove("pending");Save(state);
         }
-        }finally{if(response!=null)((IDisposable)response).Dispose();}
+        }finally{if(response!=null)response.Dispose();}
         throw;
       }
       // commitPending is saved before the commit, so a crash here resumes at the commit on the

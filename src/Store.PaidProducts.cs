@@ -147,22 +147,21 @@ internal sealed partial class Store : Window {
   /// pass.
   /// </summary>
   internal void StartPaidRenewal(){
-    Action tick = null;
     DispatcherTimer timer = new DispatcherTimer{Interval=TimeSpan.FromMinutes(15)};
     DispatcherTimer reconnect = new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};
     PaidRenewal renewal = new PaidRenewal{owner=this,timer=timer,reconnect=reconnect};
     reconnect.Tick += renewal.Reconnect;
-    NetworkAvailabilityChangedEventHandler networkChanged = renewal.networkChanged = renewal.NetworkChanged;
-    // tick is also published as requestPaidRenewal. Each pass renews every installed licence,
+    renewal.networkChanged = renewal.NetworkChanged;
+    // The tick is also published as requestPaidRenewal. Each pass renews every installed licence,
     // with the account token where the session allows it.
-    requestPaidRenewal = tick = renewal.tick = renewal.Renew;
-    NetworkChange.NetworkAvailabilityChanged += networkChanged;
+    requestPaidRenewal = renewal.tick = renewal.Renew;
+    NetworkChange.NetworkAvailabilityChanged += renewal.networkChanged;
     timer.Tick += renewal.TimerTick;
     // NetworkChange is a static event, so the handler is removed on close to release this window.
     Closed += renewal.Closed;
     timer.Start();
     // The first pass runs at once rather than after 15 minutes.
-    tick();
+    renewal.tick();
   }
   /// <summary>
   /// Checks run in order: legacy ownership, unpaid Bitpop, missing profile or scopes, historical
@@ -314,7 +313,7 @@ internal sealed partial class Store : Window {
     desktopSession=new DeviceSessionClient(store,
       "MIREVIA.Hub.Customer.Account.Device.v1",
       (route,input) => PostJson<DeviceSessionClient.Reply>(route,input,HttpStatusCode.OK,null,
-        "account-customer-device-v1"));
+        DeviceSessionClient.Capability));
     return desktopSession;
   }
   /// <summary>
@@ -325,7 +324,7 @@ internal sealed partial class Store : Window {
     var request=(HttpWebRequest)WebRequest.Create(new Uri(accountBase,"device-capabilities"));
     request.AllowAutoRedirect=false;
     request.Headers["X-Mirevia-Hub-Capability"]="paid-delivery-v1";
-    request.Headers["X-Mirevia-Hub-Session"]="account-customer-device-v1";
+    request.Headers["X-Mirevia-Hub-Session"]=DeviceSessionClient.Capability;
     request.Timeout=5000;request.ReadWriteTimeout=5000;
     try{
       using(var response=(HttpWebResponse)request.GetResponse())
@@ -336,7 +335,7 @@ internal sealed partial class Store : Window {
         char[] bounded=new char[512]; int read=reader.ReadBlock(bounded,0,bounded.Length);
         if(read==bounded.Length) return false;
         var result=new JavaScriptSerializer().Deserialize<DeviceCapability>(new string(bounded,0,read));
-        return result != null && result.capability == "account-customer-device-v1";
+        return result != null && result.capability == DeviceSessionClient.Capability;
       }
     }catch(WebException ex){ if(ex.Response != null) ex.Response.Dispose(); return false; }
   }
@@ -351,7 +350,7 @@ internal sealed partial class Store : Window {
     var result=PostJson<DesktopGrant.Token>("verify-code",new {challengeId=challenge,code,device_public_key=enrollment.PublicKey,
       device_refresh=enrollment.Refresh,device_nonce=enrollment.Nonce,
       device_signature=enrollment.Signature},HttpStatusCode.OK,cookies,
-      "account-customer-device-v1");
+      DeviceSessionClient.Capability);
     if(result != null && !string.IsNullOrEmpty(result.device_session)){
       client.SaveEnrollment(result.device_session,enrollment.Refresh,loginEmail);
       // This may run off the UI thread, so the record is made through the dispatcher.
